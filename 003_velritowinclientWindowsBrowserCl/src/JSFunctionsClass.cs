@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Collections;
 using System.Web;
 
-using WinClientSendWindowEvent;
+using velrito.winclient.WinClientSendWindowEvent;
 
 namespace velrito.winclient.WindowsBrowserClient {
   /// <summary>

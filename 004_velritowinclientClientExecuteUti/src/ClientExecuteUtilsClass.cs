@@ -684,9 +684,7 @@ namespace velrito.winclient.ClientExecuteUtils
                                     "\n\nsource: " + e.InnerException.Source +
                                     "\ntargetSite: " + e.InnerException.TargetSite + "\n";
           }
-          // The timestamp is prepended here even though text already begins with one, so each
-          // entry starts with two.
-          byte[] buffer = atx.GetBytes(DateTime.Now + ": " + text + "\n\n");
+          byte[] buffer = atx.GetBytes(text + "\n\n");
 
           fs.Write(buffer, 0, buffer.Length);
           fs.Close();
