@@ -231,7 +231,7 @@ namespace velrito.winclient.ClientExecute
         int eq = part.IndexOf('=');
         if (eq < 0) continue;
         String name = part.Substring(0, eq);
-        String value = HttpUtility.UrlDecode(part.Substring(eq + 1), ENCODING);
+        String value = decode(part.Substring(eq + 1));
         int sep = value.IndexOf("||");
         if (name == "p" && sep >= 0)
         {
