@@ -36,7 +36,7 @@ namespace Security.Tests
     public void XmlAndErrorRepliesAndTheStatusWindowVariant()
     {
       string xml = "<?xml version=\"1.0\"?><a>x=y</a>";
-      using (FakeClientExecute service = new FakeClientExecute((a, p) => a == "xml" ? xml : "status=error\nerrorText=denied\nnames[]=n1\n"))
+      using (FakeClientExecute service = new FakeClientExecute((a, p) => a == "xml" ? xml : a == "fails" ? "status=error\nerrorText=denied\nnames[]=n1\n" : "texts[]=t"))
       {
         ClientExecuteUtilsClass utils = new ClientExecuteUtilsClass();
         Hashtable result = utils.callClientExecuteFunction(new Hashtable(), "xml");
@@ -53,6 +53,10 @@ namespace Security.Tests
         Assert.Equal("ä", service.calls[2]["list"]);
         Assert.Equal("error", result["status"]);
         Assert.Equal(new string[] { "n1" }, (string[]) result["names"]);
+
+        // Each reply is closed once read, so calls after the runtime's two connections still reach the service.
+        for (int i = 0; i < 3; i++) Assert.Equal("ok", utils.callClientExecuteWithStatusWindow(new Hashtable(), "system:getText")["status"]);
+        Assert.Equal(6, service.calls.Count);
       }
     }
 

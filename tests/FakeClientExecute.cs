@@ -77,6 +77,7 @@ namespace Security.Tests
             reply = answer(action, p);
           }
           byte[] body = Encoding.UTF8.GetBytes(reply);
+          context.Response.ContentLength64 = body.Length;
           context.Response.OutputStream.Write(body, 0, body.Length);
           context.Response.Close();
         }

@@ -374,6 +374,7 @@ namespace velrito.winclient.ClientExecuteUtils
           }
 
         } while (count > 0);
+        httpresponse.Close();
 
         String result = sb.ToString();
         // The parsing matches callClientExecuteFunction, except that XML replies get no special
