@@ -94,6 +94,25 @@ namespace Security.Tests
     }
 
     [Fact]
+    public void BackgroundClickOpensTheFolder()
+    {
+      string folder = Folder("Background");
+      using (FakeClientExecute service = new FakeClientExecute((a, p) => Service(a, p, folder)))
+      {
+        WinClientShellExtensionContextMenuClass extension = new WinClientShellExtensionContextMenuClass();
+        int result;
+        HMenu menu = ExplorerShell.ShowContextMenu(extension, folder, new string[0], out result);
+
+        Hashtable request = service.Call("object:getContextMenu");
+        Assert.Equal(folder, request["parentPath"]);
+        Assert.False(request.ContainsKey("fullPath"));
+        ExplorerShell.Invoke(extension, ExplorerShell.FindEntry(menu, "Info"));
+        Assert.Equal("executeAction.do?parameterIdentifier=parameter.Info&p=folderId||10",
+                     FakeClientExecute.Decode((string) service.Call("system:startBrowserClient")["callUrl"]));
+      }
+    }
+
+    [Fact]
     public void NotConnectedGivesNoEntries()
     {
       string folder = Folder("Offline");

@@ -1,14 +1,17 @@
 // Stand-in for Windows Explorer's part with the shell extension (Explorer is Windows only):
 //   Explorer [--invoke "<entry text>"] <path>...
-// with Windows paths (Z:\...). It creates the extension, initializes it with a data object
-// holding the paths as CF_HDROP, asks for the context menu of a fresh menu with CMF_EXPLORE,
-// prints the menu tree, invokes the entry with the given text, then prints the lock overlay
-// answers (IsMemberOf, GetOverlayInfo, GetPriority) for each path.
+//   Explorer [--invoke "<entry text>"] --background <folder>
+// with Windows paths (Z:\...). It creates the extension, initializes it with the ID list of the
+// folder that holds the paths and a data object holding the paths as CF_HDROP (for a click on
+// the folder's background: that folder alone, no data object), asks for the context menu of a
+// fresh menu with CMF_EXPLORE, prints the menu tree, invokes the entry with the given text, then
+// prints the lock overlay answers (IsMemberOf, GetOverlayInfo, GetPriority) for each path.
 using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using System.Text;
 using ShellLib;
 using velrito.winclient.WinClientShellExtensionContextMenu;
 
@@ -44,11 +47,32 @@ namespace Explorer
   {
     public const int idCmdFirst = 1;
 
-    /// <summary>Initialize with the selection, then QueryContextMenu on a new menu.</summary>
+    /// <summary>The shell32 stand-in's ID list of a folder: one item holding the path, then a
+    /// zero cb. Free it with Marshal.FreeHGlobal.</summary>
+    public static IntPtr IdList(string folder)
+    {
+      byte[] path = Encoding.UTF8.GetBytes(folder + "\0");
+      IntPtr list = Marshal.AllocHGlobal(2 + path.Length + 2);
+      Marshal.WriteInt16(list, 0, (short) (2 + path.Length));
+      Marshal.Copy(path, 0, new IntPtr(list.ToInt64() + 2), path.Length);
+      Marshal.WriteInt16(list, 2 + path.Length, 0);
+      return list;
+    }
+
+    /// <summary>Initialize with the folder holding the selection and the selection, then
+    /// QueryContextMenu on a new menu.</summary>
     public static HMenu ShowContextMenu(WinClientShellExtensionContextMenuClass extension, string[] paths, out int result)
     {
-      IntPtr dataObject = Marshal.GetIUnknownForObject(new DropFilesDataObject(paths));
-      ((IShellExtInit) extension).Initialize(IntPtr.Zero, dataObject, 0);
+      return ShowContextMenu(extension, paths[0].Substring(0, paths[0].LastIndexOf('\\')), paths, out result);
+    }
+
+    /// <summary>The same for the folder given; with no paths, a click on its background.</summary>
+    public static HMenu ShowContextMenu(WinClientShellExtensionContextMenuClass extension, string folder, string[] paths, out int result)
+    {
+      IntPtr pidlFolder = IdList(folder);
+      IntPtr dataObject = paths.Length == 0 ? IntPtr.Zero : Marshal.GetIUnknownForObject(new DropFilesDataObject(paths));
+      ((IShellExtInit) extension).Initialize(pidlFolder, dataObject, 0);
+      Marshal.FreeHGlobal(pidlFolder);
       HMenu menu = Helpers.CreatePopupMenu();
       // Explorer's own entries come first; the extension inserts its entries from position 6 on.
       foreach (string verb in new string[] { "Open", "Edit", "Print", null, "Cut", "Copy" })
@@ -108,16 +132,17 @@ namespace Explorer
     static int Main(string[] args)
     {
       int first = (args.Length > 1 && args[0] == "--invoke") ? 2 : 0;
-      string[] paths = new string[args.Length - first];
+      bool background = args.Length == first + 2 && args[first] == "--background";
+      string[] paths = new string[background ? 0 : args.Length - first];
       Array.Copy(args, first, paths, 0, paths.Length);
-      if (paths.Length == 0)
+      if (paths.Length == 0 && !background)
       {
-        Console.WriteLine("usage: Explorer [--invoke \"<entry text>\"] <path>...");
+        Console.WriteLine("usage: Explorer [--invoke \"<entry text>\"] <path>... | --background <folder>");
         return 2;
       }
       WinClientShellExtensionContextMenuClass extension = new WinClientShellExtensionContextMenuClass();
       int result;
-      HMenu menu = ShowContextMenu(extension, paths, out result);
+      HMenu menu = background ? ShowContextMenu(extension, args[first + 1], paths, out result) : ShowContextMenu(extension, paths, out result);
       Console.WriteLine("=== context menu (QueryContextMenu returned " + result + ") ===");
       Print(menu, "");
       if (first == 2)
@@ -127,7 +152,7 @@ namespace Explorer
         if (id < 0) Console.WriteLine("no such entry");
         else Invoke(extension, id);
       }
-      Console.WriteLine("=== lock overlay ===");
+      if (paths.Length > 0) Console.WriteLine("=== lock overlay ===");
       foreach (string path in paths)
       {
         uint attributes = 0;
