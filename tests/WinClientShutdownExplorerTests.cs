@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Threading;
 using velrito.winclient.WinClientSendWindowEvent;
 using Xunit;
 
@@ -16,12 +15,8 @@ namespace Security.Tests
       Process taskbar = Process.Start("xmessage", "-name Shell_TrayWnd taskbar");
       try
       {
-        Stopwatch watch = Stopwatch.StartNew();
-        while ((WinClientSendWindowEventClass.FindWindow("Progman", null) == 0
-                || WinClientSendWindowEventClass.FindWindow("Shell_TrayWnd", null) == 0) && watch.ElapsedMilliseconds < 10000)
-        {
-          Thread.Sleep(20);
-        }
+        WindowsBrowserClientTests.WaitFor(() => WinClientSendWindowEventClass.FindWindow("Progman", null) != 0
+                                                && WinClientSendWindowEventClass.FindWindow("Shell_TrayWnd", null) != 0);
 
         Assembly.Load("WinClientShutdownExplorer").EntryPoint.Invoke(null, new object[] { new string[0] });
 

@@ -19,7 +19,7 @@ namespace Security.Tests
       return ((mshtml.HTMLDocument) form.ieControl.Document).parentWindow.executedScripts;
     }
 
-    private static void WaitFor(Func<bool> done)
+    internal static void WaitFor(Func<bool> done)
     {
       Stopwatch watch = Stopwatch.StartNew();
       while (!done() && watch.ElapsedMilliseconds < 10000) Thread.Sleep(20);
