@@ -29,7 +29,7 @@ namespace velrito.winclient.StartBrowserClient
 
 			getClientExecuteUtils();
 			
-			String urlParameters = "executeAction.do?parameterIdentifier="+servlet;
+			String urlParameters = "executeAction.do?parameterIdentifier="+clientExecuteUtils.encode(servlet);
 			
 			for (int i=1;i<args.Length;i++){
 				// Each argument after the first needs an "="; otherwise IndexOf gives -1 and
@@ -42,11 +42,11 @@ namespace velrito.winclient.StartBrowserClient
 					parameterValue = parameterValue.Substring((parameterValue.IndexOf(":")+1));
 				}
 
-				// Keeps "&" from splitting the address into extra parameters, e.g. "x&y" becomes
-				// "x%26y".
-				parameterValue = parameterValue.Replace("&","%26");
+				// Name and value are URL-encoded, so that "&", "#", "%", "+" or spaces in them cannot
+				// change the request, e.g. "x&y" becomes "x%26y".
+				parameterValue = clientExecuteUtils.encode(parameterValue);
 				
-				urlParameters = urlParameters+"&p="+parameterName+"||"+parameterValue;
+				urlParameters = urlParameters+"&p="+clientExecuteUtils.encode(parameterName)+"||"+parameterValue;
 				
 			}
 			
