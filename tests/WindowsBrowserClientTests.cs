@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using velrito.winclient.WindowsBrowserClient;
 using Xunit;
 
@@ -90,6 +92,16 @@ namespace Security.Tests
         WaitFor(() => service.actions.Count == 1);
         WaitFor(() => form.Enabled);
         Assert.Equal(3, Scripts(form).Count);
+
+        // A reply with fewer names than ids fails the upload; once its message is closed the form is enabled again.
+        upload = "ids[]=7\nids[]=9\nnames[]=a.txt";
+        form.ieControl.DropFiles(new[] { "/tmp/d.txt" });
+        External(form).getDropInfoCallback("44");
+        Form message = null;
+        WaitFor(() => (message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is WindowsBrowserClientForm))) != null);
+        Assert.False(form.Enabled);
+        message.Invoke(new MethodInvoker(message.Close));
+        WaitFor(() => form.Enabled);
       }
     }
 

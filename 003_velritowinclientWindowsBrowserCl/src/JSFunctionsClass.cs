@@ -113,8 +113,8 @@ namespace velrito.winclient.WindowsBrowserClient {
     public void ThreadProc() {
       try {
         if (inParams.ContainsKey("dropActive")) {
-          // The form stays disabled for the upload; if an exception is thrown before line 126, it
-          // is not enabled again.
+          // The form stays disabled for the upload; the finally below enables it again, also
+          // after an exception.
           form.Enabled=false;
           form.getClientExecuteUtils();
           Hashtable outParams=form.clientExecuteUtils.callClientExecuteFunction(inParams,"object:uploadFiles",true);
@@ -138,9 +138,9 @@ namespace velrito.winclient.WindowsBrowserClient {
             // the dropFinished call.
             doc.parentWindow.execScript("dropFinished('" + HttpUtility.JavaScriptStringEncode(idString) + "','" + HttpUtility.JavaScriptStringEncode(nameString) + "')","javascript");
           }
-          form.Enabled=true;
         }
       } catch (Exception e) { MessageBox.Show("Exception (34): " + e.Message); }
+      finally { form.Enabled=true; }
     }
   }
 }
