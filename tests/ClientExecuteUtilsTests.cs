@@ -36,7 +36,8 @@ namespace Security.Tests
     public void XmlAndErrorRepliesAndTheStatusWindowVariant()
     {
       string xml = "<?xml version=\"1.0\"?><a>x=y</a>";
-      using (FakeClientExecute service = new FakeClientExecute((a, p) => a == "xml" ? xml : a == "fails" ? "status=error\nerrorText=denied\nnames[]=n1\n" : "texts[]=t"))
+      string text = new string('x', 1016) + "Grüße";
+      using (FakeClientExecute service = new FakeClientExecute((a, p) => a == "xml" ? xml : a == "fails" ? "status=error\nerrorText=denied\nnames[]=n1\n" : a == "text" ? "text=" + text : "texts[]=t"))
       {
         ClientExecuteUtilsClass utils = new ClientExecuteUtilsClass();
         Hashtable result = utils.callClientExecuteFunction(new Hashtable(), "xml");
@@ -57,6 +58,9 @@ namespace Security.Tests
         // Each reply is closed once read, so calls after the runtime's two connections still reach the service.
         for (int i = 0; i < 3; i++) Assert.Equal("ok", utils.callClientExecuteWithStatusWindow(new Hashtable(), "system:getText")["status"]);
         Assert.Equal(6, service.calls.Count);
+
+        // The reply is read as UTF-8, also where a character is split between two reads.
+        Assert.Equal(text, utils.callClientExecuteWithStatusWindow(new Hashtable(), "text")["text"]);
       }
     }
 

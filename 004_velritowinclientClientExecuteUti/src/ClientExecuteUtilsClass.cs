@@ -194,10 +194,16 @@ namespace velrito.winclient.ClientExecuteUtils
         // The reply is read as UTF-8, but a byte order mark in the stream takes precedence.
         StreamReader responseStreamReader = new StreamReader(responseStream, System.Text.Encoding.UTF8, true);
 
-        String result = responseStreamReader.ReadToEnd();
-
-        httpResponse.Close();
-        responseStreamReader.Close();
+        String result;
+        try
+        {
+          result = responseStreamReader.ReadToEnd();
+        }
+        finally
+        {
+          httpResponse.Close();
+          responseStreamReader.Close();
+        }
       
         // An XML reply is returned whole under the "xml" key. The status is not set for it.
         if (result.StartsWith("<?xml"))
@@ -346,35 +352,43 @@ namespace velrito.winclient.ClientExecuteUtils
         }
 
         Stream resstream = httpresponse.GetResponseStream();
+        // The reply is UTF-8, as callClientExecuteFunction reads it; the decoder keeps a character
+        // that is split between two chunks.
+        Decoder decoder = Encoding.UTF8.GetDecoder();
+        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
 
         String tempString = null;
         int count = 0;
 
-        do
+        try
         {
-          // Setting count to -1 ensures that a WebException during a read ends the loop, keeping
-          // whatever text was read so far.
-          count = -1;
-          try
+          do
           {
-            Console.WriteLine("reading...");
-            count = resstream.Read(buf, 0, buf.Length);
-            Console.WriteLine("read: "+count);
-          }
-          catch (System.Net.WebException)
-          {
-            // ignore exception
-          }
-          if (count > 0)
-          {
-            // Each 1024-byte chunk is decoded as ASCII, so non-ASCII bytes in the reply turn into
-            // '?'.
-            tempString = Encoding.ASCII.GetString(buf, 0, count);
-            sb.Append(tempString);
-          }
+            // Setting count to -1 ensures that a WebException during a read ends the loop, keeping
+            // whatever text was read so far.
+            count = -1;
+            try
+            {
+              Console.WriteLine("reading...");
+              count = resstream.Read(buf, 0, buf.Length);
+              Console.WriteLine("read: "+count);
+            }
+            catch (System.Net.WebException)
+            {
+              // ignore exception
+            }
+            if (count > 0)
+            {
+              tempString = new String(chars, 0, decoder.GetChars(buf, 0, count, chars, 0));
+              sb.Append(tempString);
+            }
 
-        } while (count > 0);
-        httpresponse.Close();
+          } while (count > 0);
+        }
+        finally
+        {
+          httpresponse.Close();
+        }
 
         String result = sb.ToString();
         // The parsing matches callClientExecuteFunction, except that XML replies get no special
