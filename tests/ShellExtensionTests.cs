@@ -1,8 +1,11 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Explorer;
+using Microsoft.Win32;
 using ShellLib;
 using velrito.winclient.WinClientShellExtensionContextMenu;
 using Xunit;
@@ -90,6 +93,10 @@ namespace Security.Tests
         Assert.Equal(folder, service.calls[0]["fullPath"]);
         Assert.Equal("executeAction.do?parameterIdentifier=parameter.Info&p=objectIds||11,12&p=objectId||11,12&p=folderId||10",
                      FakeClientExecute.Decode((string) service.Call("system:startBrowserClient")["callUrl"]));
+
+        // Every entry of every right click shows the one bitmap: no new GDI handle per click.
+        HMenu again = ExplorerShell.ShowContextMenu(new WinClientShellExtensionContextMenuClass(), paths, out result);
+        Assert.Equal(((MenuItem) items[7]).bitmapUnchecked, ((MenuItem) Helpers.GetMenuItems(again)[8]).bitmapChecked);
       }
     }
 
@@ -161,6 +168,22 @@ namespace Security.Tests
       Marshal.FreeHGlobal(buffer);
       int priority;
       Assert.Equal(0, extension.GetPriority(out priority));
+    }
+
+    [Fact]
+    public void UnregisterRemovesTheKeysAlsoWithoutAColumnHandlerKey()
+    {
+      TestSetup.Ensure();
+      string[] keys = { "*\\shellex\\ContextMenuHandlers\\desk4web", "Folder\\shellex\\ContextMenuHandlers\\desk4web", "Directory\\Background\\shellex\\ContextMenuHandlers\\desk4web" };
+      foreach (string key in keys) Registry.ClassesRoot.CreateSubKey(key).Close();
+      string overlay = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\ShellIconOverlayIdentifiers\\desk4web";
+      Registry.LocalMachine.CreateSubKey(overlay).Close();
+
+      // As regasm /unregister calls it.
+      typeof(WinClientShellExtensionContextMenuClass).GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+        .Single(m => m.IsDefined(typeof(ComUnregisterFunctionAttribute), false)).Invoke(null, new object[] { "" });
+      foreach (string key in keys) Assert.Null(Registry.ClassesRoot.OpenSubKey(key));
+      Assert.Null(Registry.LocalMachine.OpenSubKey(overlay));
     }
   }
 }

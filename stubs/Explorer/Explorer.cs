@@ -4,8 +4,9 @@
 // with Windows paths (Z:\...). It creates the extension, initializes it with the ID list of the
 // folder that holds the paths and a data object holding the paths as CF_HDROP (for a click on
 // the folder's background: that folder alone, no data object), asks for the context menu of a
-// fresh menu with CMF_EXPLORE, prints the menu tree, invokes the entry with the given text, then
-// prints the lock overlay answers (IsMemberOf, GetOverlayInfo, GetPriority) for each path.
+// fresh menu with CMF_EXPLORE (none if Initialize failed), prints the menu tree, invokes the
+// entry with the given text, then prints the lock overlay answers (IsMemberOf, GetOverlayInfo,
+// GetPriority) for each path.
 using System;
 using System.Collections;
 using System.IO;
@@ -71,7 +72,7 @@ namespace Explorer
     {
       IntPtr pidlFolder = IdList(folder);
       IntPtr dataObject = paths.Length == 0 ? IntPtr.Zero : Marshal.GetIUnknownForObject(new DropFilesDataObject(paths));
-      ((IShellExtInit) extension).Initialize(pidlFolder, dataObject, 0);
+      int initialized = ((IShellExtInit) extension).Initialize(pidlFolder, dataObject, 0);
       Marshal.FreeHGlobal(pidlFolder);
       HMenu menu = Helpers.CreatePopupMenu();
       // Explorer's own entries come first; the extension inserts its entries from position 6 on.
@@ -79,7 +80,8 @@ namespace Explorer
       {
         Helpers.AppendMenu(menu, verb == null ? MFMENU.MF_SEPARATOR : MFMENU.MF_UNCHECKED, IntPtr.Zero, verb);
       }
-      result = ((IContextMenu) extension).QueryContextMenu(menu, 0, idCmdFirst, 0x7FFF, CMF.CMF_EXPLORE);
+      // An extension whose Initialize failed is left out of the menu.
+      result = initialized < 0 ? 0 : ((IContextMenu) extension).QueryContextMenu(menu, 0, idCmdFirst, 0x7FFF, CMF.CMF_EXPLORE);
       return menu;
     }
 
