@@ -536,10 +536,10 @@ namespace velrito.winclient.ClientExecuteUtils
       }
       if (objects != null)
       {
-        foreach (String folder in objects)
+        foreach (String objectPath in objects)
         {
           parameter.Remove("fullPath");
-          parameter.Add("fullPath", folder);
+          parameter.Add("fullPath", objectPath);
 
           result = this.callClientExecuteFunction(parameter,
                                                   "object:getIdsFromFullPath");
@@ -637,7 +637,7 @@ namespace velrito.winclient.ClientExecuteUtils
 
       // The return value is the portal lookup result. The outcome of startBrowserClient is not
       // passed back.
-      if ((result == null) || ((result != null) && (result["status"].Equals("ok"))))
+      if ((result == null) || (result["status"].Equals("ok")))
       {
         // The page is encoded once here and then twice more as a parameter value, three times in
         // all.
@@ -663,7 +663,7 @@ namespace velrito.winclient.ClientExecuteUtils
 
     public String encode(String s)
     {
-      return HttpUtility.UrlEncode(s, System.Text.Encoding.GetEncoding(ENCODING_STRING));
+      return HttpUtility.UrlEncode(s, ENCODING);
     }
 
     public String encodeAsUTF8(String s)
